@@ -85,7 +85,8 @@ internal sealed class AXAcceleratorService : ServiceBase {
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern bool Process32NextW(IntPtr snapshot, ref ProcessEntry32 entry);
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern bool MoveFileEx(string existingFileName, string newFileName, uint flags);
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] private struct ProcessEntry32 { public uint Size; public uint Usage; public uint ProcessId; public IntPtr DefaultHeapId; public uint ModuleId; public uint Threads; public uint ParentProcessId; public int BasePriority; public uint Flags; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string ExeFile; }
-    private static void Log(string message) { try { Directory.CreateDirectory(StateRoot); File.AppendAllText(LogPath, DateTime.Now.ToString("s") + " " + PublicLogText(message) + Environment.NewLine, Encoding.UTF8); } catch { } }
+    private static readonly object logLock = new object();
+    private static void Log(string message) { try { Directory.CreateDirectory(StateRoot); lock (logLock) File.AppendAllText(LogPath, DateTime.Now.ToString("s") + " " + PublicLogText(message) + Environment.NewLine, Encoding.UTF8); } catch { } }
     private static string PublicRuntimeText(string value) { return PublicLogText(value); }
     private static readonly Regex SensitiveLogSecret = new Regex("(?<prefix>\\b(?:token|password|secret|authorization|private_key|public_key|session_token|credential|fingerprint|certificate)\\s*[:=]\\s*)(?<value>[^\\s,;}\\r\\n]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex SensitiveLogEndpoint = new Regex("(?<prefix>\\b(?:endpoint|node_endpoint|server_endpoint|control_url|control_endpoint|relay_endpoint|entry_endpoint|exit_endpoint|game_endpoint|download_endpoint|load_endpoint)\\s*[:=]\\s*)(?<value>[^\\s,;}\\r\\n]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -241,8 +242,8 @@ internal sealed class AXAcceleratorService : ServiceBase {
         int localPort = 18080 + (int.Parse(sessionId.Substring(0, 4), System.Globalization.NumberStyles.HexNumber) % 1000);
         string localEndpoint = "127.0.0.1:" + localPort;
         // Any previous core is stopped before the new policy is built and the shared state is
-        // reset below.
-        StopProcessRelay();
+        // reset below. The stop clears the heartbeat, so this start's heartbeat is taken again.
+        StopProcessRelay(); TouchClientHeartbeat();
         List<string> policyConfiguration;
         try { policyConfiguration = BuildTrafficPolicy(speedPolicy, trafficRules, dynamicGameRoutes); }
         catch (Exception ex) { Log("traffic policy write failed: " + ex.Message); return "AX_TRAFFIC_POLICY_WRITE_FAILED"; }

@@ -52,8 +52,8 @@ internal sealed class UpdateStatusWindow : Form {
       }
       // Fallback order: embedded resource, then resources/icon.ico beside the app, then the app's
       // associated icon. Any failure leaves the logo blank instead of stopping the window.
-      if (logo.Image == null && File.Exists(iconPath)) logo.Image = new Icon(iconPath, 96, 96).ToBitmap();
-      else if (logo.Image == null && File.Exists(appPath)) logo.Image = Icon.ExtractAssociatedIcon(appPath).ToBitmap();
+      if (logo.Image == null && File.Exists(iconPath)) using (Icon icon = new Icon(iconPath, 96, 96)) logo.Image = icon.ToBitmap();
+      else if (logo.Image == null && File.Exists(appPath)) using (Icon icon = Icon.ExtractAssociatedIcon(appPath)) logo.Image = icon.ToBitmap();
     } catch {
     }
 
