@@ -112,7 +112,7 @@ internal sealed class AXAcceleratorService : ServiceBase {
     /// the cut does not split a line or a UTF-8 sequence. Otherwise the file is rewritten only when
     /// redaction actually changed something.
     /// </summary>
-    private static void ScrubLogFile(string path) { try { if (!File.Exists(path)) return; FileInfo info = new FileInfo(path); string original; if (info.Length > MaxExistingLogBytes) { int keep = (int)Math.Min(info.Length, (long)RetainedExistingLogBytes); byte[] bytes = new byte[keep]; using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) { stream.Seek(-keep, SeekOrigin.End); int offset = 0; while (offset < bytes.Length) { int count = stream.Read(bytes, offset, bytes.Length - offset); if (count <= 0) break; offset += count; } original = Encoding.UTF8.GetString(bytes, 0, offset); } int firstLine = original.IndexOf('\n'); if (firstLine >= 0 && firstLine + 1 < original.Length) original = original.Substring(firstLine + 1); } else { original = File.ReadAllText(path, Encoding.UTF8); } string redacted = PublicLogText(original); if (info.Length > MaxExistingLogBytes || !string.Equals(original, redacted, StringComparison.Ordinal)) File.WriteAllText(path, redacted, Encoding.UTF8); } catch { } }
+    private static void ScrubLogFile(string path) { try { if (!File.Exists(path)) return; FileInfo info = new FileInfo(path); string original; if (info.Length > MaxExistingLogBytes) { int keep = (int)Math.Min(info.Length, RetainedExistingLogBytes); byte[] bytes = new byte[keep]; using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) { stream.Seek(-keep, SeekOrigin.End); int offset = 0; while (offset < bytes.Length) { int count = stream.Read(bytes, offset, bytes.Length - offset); if (count <= 0) break; offset += count; } original = Encoding.UTF8.GetString(bytes, 0, offset); } int firstLine = original.IndexOf('\n'); if (firstLine >= 0 && firstLine + 1 < original.Length) original = original.Substring(firstLine + 1); } else { original = File.ReadAllText(path, Encoding.UTF8); } string redacted = PublicLogText(original); if (info.Length > MaxExistingLogBytes || !string.Equals(original, redacted, StringComparison.Ordinal)) File.WriteAllText(path, redacted, Encoding.UTF8); } catch { } }
     private static void RemoveLegacyPolicyFiles() { try { string directory = Path.Combine(StateRoot, "runtime"); if (!Directory.Exists(directory)) return; foreach (string file in Directory.GetFiles(directory, "traffic-policy-*.conf")) File.Delete(file); } catch { } }
     protected override void OnStart(string[] args) {
         running = true;
@@ -187,8 +187,8 @@ internal sealed class AXAcceleratorService : ServiceBase {
     private string StartProcessRelay(Dictionary<string, object> transport, IEnumerable transports, IEnumerable processIds, IEnumerable processNames, IEnumerable domainScopedProcessNames, IEnumerable connectionResetExemptProcessNames, bool domainScopedAllProcesses, Dictionary<string, object> speedPolicy, IEnumerable trafficRules, IEnumerable dynamicGameRoutes, string sessionId) {
         if (!File.Exists(CoreExe)) return "AX_PROCESS_CORE_MISSING";
         if (!File.Exists(Path.Combine(CoreRoot, DriverFileName)) || !File.Exists(Path.Combine(CoreRoot, "nfapi.dll"))) return "AX_WFP_RUNTIME_MISSING";
-        string pathError = EnsureDriverRunning();
-        if (!string.IsNullOrEmpty(pathError)) return pathError;
+        string driverError = EnsureDriverRunning();
+        if (!string.IsNullOrEmpty(driverError)) return driverError;
         string endpoint = Value(transport, "endpoint").Trim(); string token = Value(transport, "password"); string dns = Value(transport, "dns").Trim();
         string udpCompatibilityMode = Value(transport, "udp_compatibility_mode").Trim();
         bool strictTcpUdp = string.Equals(udpCompatibilityMode, "tcp", StringComparison.OrdinalIgnoreCase);
@@ -216,9 +216,8 @@ internal sealed class AXAcceleratorService : ServiceBase {
         List<string> names = new List<string>(); if (processNames != null) foreach (object value in processNames) { string name = NormalizeProcessImageName(Convert.ToString(value)); if (Regex.IsMatch(name, "^[^\\\\/:*?\"<>|,]{1,128}\\.exe$") && !names.Contains(name)) names.Add(name); }
         List<string> allTargetPids = new List<string>();
         if (processIds != null) foreach (object value in processIds) { int pid; if (int.TryParse(Convert.ToString(value), out pid) && pid > 0 && !allTargetPids.Contains(pid.ToString())) allTargetPids.Add(pid.ToString()); }
-        var resolvedPidSnapshot = ResolveRunningProcessIds(names);
         // Counts only pids found by name that the client did not already supply.
-        int resolvedPidCount = 0; foreach (int pid in resolvedPidSnapshot) { string textPid = pid.ToString(); if (!allTargetPids.Contains(textPid)) { allTargetPids.Add(textPid); resolvedPidCount++; } }
+        int resolvedPidCount = 0; foreach (int pid in ResolveRunningProcessIds(names)) { string textPid = pid.ToString(); if (!allTargetPids.Contains(textPid)) { allTargetPids.Add(textPid); resolvedPidCount++; } }
         List<int> parsedPidFilter = new List<int>(); foreach (string pid in allTargetPids) { int parsed; if (int.TryParse(pid, out parsed) && parsed > 0 && !parsedPidFilter.Contains(parsed)) parsedPidFilter.Add(parsed); }
         // This check runs after pid resolution on purpose: at least one valid process name is
         // required even when explicit pids were given.
@@ -343,7 +342,7 @@ internal sealed class AXAcceleratorService : ServiceBase {
         // At most 8 dynamic routes, each with an index from 4 to 11 and a valid transport whose
         // token holds no separator characters. Each route carries at most 128 IP/port rules. Route
         // slots before 4 are not reachable from here.
-        if (dynamicGameRoutes != null) foreach (object item in dynamicGameRoutes) { if (dynamicRouteCount >= MaxDynamicGameRoutes) break; Dictionary<string, object> row = AsDictionary(item); Dictionary<string, object> transport = AsDictionary(row != null && row.ContainsKey("transport") ? row["transport"] : null); int routeIndex; if (row == null || !int.TryParse(Value(row, "route_index"), out routeIndex) || routeIndex < FirstDynamicGameRouteIndex || routeIndex > LastDynamicGameRouteIndex || transport == null || !string.IsNullOrEmpty(ValidateProcessTransport(transport))) continue; string endpoint = Value(transport, "endpoint").Trim(); string token = Value(transport, "password"); if (token.Contains("|") || token.Contains("\r") || token.Contains("\n")) continue; lines.Add("#AX_DYNAMIC_GAME_ROUTE=" + routeIndex + "|" + endpoint + "|" + token); int ruleCount2 = 0; IEnumerable rules = row.ContainsKey("rules") ? row["rules"] as IEnumerable : null; if (rules != null) foreach (object ruleItem in rules) { Dictionary<string, object> rule = AsDictionary(ruleItem); string type = Value(rule, "type").Trim().ToLowerInvariant(); string value = Value(rule, "value").Trim().ToLowerInvariant(); if (!Regex.IsMatch(type, "^(ip|ip-cidr|cidr|tcp|udp)$") || value.Length == 0 || value.Length > 256 || value.Contains("|") || value.Contains("\r") || value.Contains("\n")) continue; lines.Add("#AX_DYNAMIC_GAME_RULE=" + routeIndex + "|" + type + "|" + value); if (++ruleCount2 >= 128) break; } dynamicRouteCount++; }
+        if (dynamicGameRoutes != null) foreach (object item in dynamicGameRoutes) { if (dynamicRouteCount >= MaxDynamicGameRoutes) break; Dictionary<string, object> row = AsDictionary(item); Dictionary<string, object> transport = AsDictionary(row != null && row.ContainsKey("transport") ? row["transport"] : null); int routeIndex; if (row == null || !int.TryParse(Value(row, "route_index"), out routeIndex) || routeIndex < FirstDynamicGameRouteIndex || routeIndex > LastDynamicGameRouteIndex || transport == null || !string.IsNullOrEmpty(ValidateProcessTransport(transport))) continue; string endpoint = Value(transport, "endpoint").Trim(); string token = Value(transport, "password"); if (token.Contains("|") || token.Contains("\r") || token.Contains("\n")) continue; lines.Add("#AX_DYNAMIC_GAME_ROUTE=" + routeIndex + "|" + endpoint + "|" + token); int dynamicRuleCount = 0; IEnumerable rules = row.ContainsKey("rules") ? row["rules"] as IEnumerable : null; if (rules != null) foreach (object ruleItem in rules) { Dictionary<string, object> rule = AsDictionary(ruleItem); string type = Value(rule, "type").Trim().ToLowerInvariant(); string value = Value(rule, "value").Trim().ToLowerInvariant(); if (!Regex.IsMatch(type, "^(ip|ip-cidr|cidr|tcp|udp)$") || value.Length == 0 || value.Length > 256 || value.Contains("|") || value.Contains("\r") || value.Contains("\n")) continue; lines.Add("#AX_DYNAMIC_GAME_RULE=" + routeIndex + "|" + type + "|" + value); if (++dynamicRuleCount >= 128) break; } dynamicRouteCount++; }
         return lines;
     }
     private void CloseExistingTargetTcpConnections(IEnumerable<int> processIds, ISet<string> exemptProcessNames) {
@@ -596,11 +595,11 @@ internal sealed class AXAcceleratorService : ServiceBase {
     private static string InferObservationPhase(string type, string processName, string value) {
         string name = string.IsNullOrWhiteSpace(processName) ? "" : processName.ToLowerInvariant();
         string target = string.IsNullOrWhiteSpace(value) ? "" : value.ToLowerInvariant();
-        if (System.Text.RegularExpressions.Regex.IsMatch(name, @"(?:update|updater|patch|patcher|download|downloader|installer|depot|content)")) return "download";
-        if (System.Text.RegularExpressions.Regex.IsMatch(target, @"(?:download|update|patch|asset|cdn|depot|content)")) return "download";
-        if (System.Text.RegularExpressions.Regex.IsMatch(name, @"(?:webhelper|clientux|launcher|bootstrap|login|auth|browser)")) return "client";
+        if (Regex.IsMatch(name, @"(?:update|updater|patch|patcher|download|downloader|installer|depot|content)")) return "download";
+        if (Regex.IsMatch(target, @"(?:download|update|patch|asset|cdn|depot|content)")) return "download";
+        if (Regex.IsMatch(name, @"(?:webhelper|clientux|launcher|bootstrap|login|auth|browser)")) return "client";
         if (type == "udp" && !target.EndsWith(":53") && !target.EndsWith(":443")) return "match";
-        if (System.Text.RegularExpressions.Regex.IsMatch(name, @"(?:game|shipping|win64|destiny2|league of legends|valorant|cs2)")) return "match";
+        if (Regex.IsMatch(name, @"(?:game|shipping|win64|destiny2|league of legends|valorant|cs2)")) return "match";
         return "unknown";
     }
     private static int RuntimePid(Dictionary<string, object> row) { try { Dictionary<string, object> evidence = row.ContainsKey("evidence") ? row["evidence"] as Dictionary<string, object> : null; int pid = 0; if (evidence != null && evidence.ContainsKey("pid")) int.TryParse(Convert.ToString(evidence["pid"]), out pid); return pid; } catch { return 0; } }
@@ -632,8 +631,7 @@ internal sealed class AXAcceleratorService : ServiceBase {
     private static List<int> ResolveRunningProcessIds(List<string> processNames) {
         List<int> pids = new List<int>(); if (processNames == null || processNames.Count == 0) return pids;
         HashSet<string> names = new HashSet<string>(processNames, StringComparer.OrdinalIgnoreCase);
-        Process[] processes = Process.GetProcesses();
-        foreach (Process process in processes) { try { string name = NormalizeProcessImageName(process.ProcessName); if (names.Contains(name) && !pids.Contains(process.Id)) pids.Add(process.Id); } catch { } finally { try { process.Dispose(); } catch { } } }
+        foreach (Process process in Process.GetProcesses()) { try { string name = NormalizeProcessImageName(process.ProcessName); if (names.Contains(name) && !pids.Contains(process.Id)) pids.Add(process.Id); } catch { } finally { try { process.Dispose(); } catch { } } }
         return pids;
     }
     private static string Address(uint address) { return new IPAddress(BitConverter.GetBytes(address)).ToString(); }
